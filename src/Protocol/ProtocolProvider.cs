@@ -177,7 +177,7 @@ namespace MelbeBex.Common.Protocol
                     {
                         try
                         {
-                            zip.Extract(protocol, ms);
+                            zip[protocol].Extract(ms);
                             return CryptoHandler.OpenFileWithHeader(ms, false);
                         }
                         catch (Exception ex)
@@ -647,7 +647,7 @@ namespace MelbeBex.Common.Protocol
             { return retVal; }
             using (MemoryStream ms = new MemoryStream())
             {
-                zip.Extract("files_dt.txt", ms);
+                zip["files_dt.txt"].Extract(ms);
                 ms.Seek(0, SeekOrigin.Begin);
                 using (StreamReader sr = new StreamReader(ms))
                 {
