@@ -622,9 +622,8 @@ namespace MelbeBex.Common.Protocol
                                     (line.StartsWith("S")))
                     {
                         string[] tmp = line.Split(' ');
-                        // Split always returns at least one element, so this check is always true.
-                        // A line that is just "S" throws IndexOutOfRangeException on tmp[1].
-                        if (tmp.Length > 0)
+                        // A line that is just "S" names no guide, so the search goes on.
+                        if (tmp.Length > 1)
                         {
                             retVal = tmp[1];
                             break;
@@ -636,13 +635,12 @@ namespace MelbeBex.Common.Protocol
         }
 
         /// <summary>
-        /// Always reads the OBD zip, whatever type is passed. Returns an empty list when
-        /// files_dt.txt is absent.
+        /// Reads the zip of the type passed. Returns an empty list when files_dt.txt is absent.
         /// </summary>
         public List<string> GetLastModInfo(ProtocolTypes protocolTypes)
         {
             List<string> retVal = new List<string>();
-            ZipFile zip = GetZipUsedForType(ProtocolTypes.OBD);
+            ZipFile zip = GetZipUsedForType(protocolTypes);
             if (!zip.EntryFileNames.Contains("files_dt.txt"))
             { return retVal; }
             using (MemoryStream ms = new MemoryStream())
