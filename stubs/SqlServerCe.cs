@@ -12,8 +12,7 @@ namespace System.Data.SqlServerCe
 {
     public enum ResultSetOptions
     {
-        None = 0,
-        Updatable = 2,
+        Updatable,
     }
 
     public class SqlCeEngine : IDisposable
