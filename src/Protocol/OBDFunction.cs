@@ -51,7 +51,7 @@ namespace MelbeBex.Common.Protocol
             }
         }
 
-        public int TextID { get; set; }
+        public virtual int TextID { get; set; }
         public string Text { get; set; }
 
         [Obsolete("Undvik", false)]
@@ -76,8 +76,8 @@ namespace MelbeBex.Common.Protocol
 
         #region ICompareSolver - implementation
         /// <summary>
-        /// Compares by TextID only when both Text values are empty. If only this Text is null, the
-        /// call throws. The argument must be an OBDFunction.
+        /// Compares by TextID only when both Text values are empty; a null Text sorts before any
+        /// text. The argument must be an OBDFunction.
         /// </summary>
         public int CompareTo(object obj)
         {
@@ -86,7 +86,7 @@ namespace MelbeBex.Common.Protocol
             {
                 return this.TextID.CompareTo(param.TextID);
             }
-            return Text.CompareTo(param.Text);
+            return String.Compare(Text, param.Text);
         }
 
         #region Equatable<T> inplementation
@@ -96,12 +96,11 @@ namespace MelbeBex.Common.Protocol
         }
 
         /// <summary>
-        /// Hashing on TextID alone stays consistent with Equals only while items equal by Text also
-        /// share a TextID.
+        /// Hashes what Equals compares: Text, or TextID when Text is empty.
         /// </summary>
         public override int GetHashCode()
         {
-            return TextID.GetHashCode();
+            return String.IsNullOrEmpty(Text) ? TextID.GetHashCode() : Text.GetHashCode();
         }
 
         public bool Equals(OBDFunction other)
@@ -110,13 +109,12 @@ namespace MelbeBex.Common.Protocol
             {
                 return false;
             }
-            // Falls back to TextID only when both Text values are empty. When this Text is null
-            // and the other's is not, the call throws.
+            // Falls back to TextID only when both Text values are empty.
             if (String.IsNullOrEmpty(Text) && String.IsNullOrEmpty(other.Text))
             {
                 return this.TextID.Equals(other.TextID);
             }
-            return Text.Equals(other.Text);
+            return String.Equals(Text, other.Text);
 
         }
         #endregion
@@ -130,12 +128,12 @@ namespace MelbeBex.Common.Protocol
             {
                 return x.TextID == y.TextID;
             }
-            return x.Text.Equals(y.Text);
+            return String.Equals(x.Text, y.Text);
         }
 
         public int GetHashCode(OBDFunction obj)
         {
-            return obj.TextID.GetHashCode();
+            return String.IsNullOrEmpty(obj.Text) ? obj.TextID.GetHashCode() : obj.Text.GetHashCode();
         }
 
         #endregion
@@ -231,10 +229,9 @@ namespace MelbeBex.Common.Protocol
         public int FaultID { get; set; }
         public int UnitID { get; set; }
         /// <summary>
-        /// This hides the base TextID rather than overriding it, so code that holds the object as
-        /// OBDFunction sees the base value, which stays 0.
+        /// The text id of a row is its part id, also where the object is held as OBDFunction.
         /// </summary>
-        public int TextID { get { return PartID; } set { PartID = value; } }
+        public override int TextID { get { return PartID; } set { PartID = value; } }
 
         public override string ToString()
         {
