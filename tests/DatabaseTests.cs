@@ -54,7 +54,6 @@ namespace MelbeBex.Common.Tests
                 Assert.Equal(2, new DTCLookupCreator().CreateDatabase(folder, connection).Count);
                 Assert.Equal(new[]
                 {
-                    "9001s|0|0|0|0|0|0|0|0",
                     "9001s|P0100|P0100|E|1|2|3|4|5",
                     "9001s|P0200|P0200|0|0|0|0|0|0",
                     "9002s|U0001|U0001|C|7|8|9|10|11",
@@ -69,8 +68,9 @@ namespace MelbeBex.Common.Tests
             string folder = Folder("P1.acp", "# P1\nA p12 x\nS GUIDE1\n# note\nWR x\nR 9001s x\nT p13\nC 9002s\nD x\nE 1\nIDT x SUB1\n\n",
                 "9001s.acp", "P0100 P0100\n", "9003s.acp", "R 9003s x\n");
             using (SqliteConnection connection = new SqliteConnection("Data Source=:memory:"))
+            using (ProtocolDBCreator creator = new ProtocolDBCreator())
             {
-                Assert.Empty(new ProtocolDBCreator().CreateMySqlOBDProtocolDatabase(folder, connection));
+                Assert.Empty(creator.CreateMySqlOBDProtocolDatabase(folder, connection));
                 Assert.Equal(new[] { "9003s|R 9003s x\n", "P1|# P1\nS GUIDE1\nR 9001s x\nIDT x SUB1\n" },
                     Rows(connection, "SELECT Name, Data FROM obdprotocol ORDER BY Name"));
             }
@@ -91,6 +91,10 @@ namespace MelbeBex.Common.Tests
             {
                 Assert.Equal(new[] { "P1|first", "P2|second" }, Rows(connection, "SELECT Prot, Protokoll FROM Protocol ORDER BY Prot"));
             }
+
+            ProtocolDBCreator failed = new ProtocolDBCreator();
+            Assert.Throws<SqliteException>(() => failed.CreateDatabase(Path.Combine(path + ".missing", "p.sdf"), "secret", false));
+            failed.Dispose();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace MelbeBex.Common.Protocol
       stringList1.Add("ALTER TABLE DTCLookupItems ADD INDEX dtclookupitems_dtclookupid_dtcraw (DTC_Raw ASC, DTCLookup_Id ASC)");
       if (connection.State != System.Data.ConnectionState.Open)
         connection.Open();
-      System.Data.Common.DbCommand command = connection.CreateCommand();
+      using System.Data.Common.DbCommand command = connection.CreateCommand();
       foreach (string str1 in stringList1)
       {
         try
@@ -70,9 +70,11 @@ namespace MelbeBex.Common.Protocol
             char[] separator = new char[2]{ ' ', '\t' };
             StringSplitOptions options = StringSplitOptions.RemoveEmptyEntries;
             List<string> list = new List<string>(str3.Split(separator, options));
+            // A blank line holds no DTC and is skipped.
+            if (list.Count == 0)
+              continue;
             // Short lines are padded with "0", so a line "P0100 P0100" gives raw and show with six
-            // zeros after them. Blank lines are inserted as eight zeros. Tokens after the eighth
-            // are dropped.
+            // zeros after them. Tokens after the eighth are dropped.
             while (list.Count < 8)
               list.Add("0");
             string str4 = "INSERT INTO DTCLookupItems VALUES ( @lookupId, @raw, @show, @type, @partLink, @faultLink, @fiGroup, @ffGroup, @techInfo)";

@@ -20,8 +20,8 @@ namespace MelbeBex.Common.Protocol
     }
 
     /// <summary>
-    /// CreateDatabase must run first, because InsertProtocol and Dispose both build their
-    /// connections from the connection string set here.
+    /// CreateDatabase must run first, because InsertProtocol builds its connection, and Dispose
+    /// compacts the file, from the connection string set here.
     /// </summary>
     public void CreateDatabase(string outpath, string password, bool usePPC2003Compabilty)
     {
@@ -30,15 +30,25 @@ namespace MelbeBex.Common.Protocol
       // they are.
       if (usePPC2003Compabilty)
         this.connectionString += ";encryption mode=ppc2003 compatibility";
-      SqlCeEngine sqlCeEngine = new SqlCeEngine(this.connectionString);
-      sqlCeEngine.CreateDatabase();
       // The engine is disposed before the file is opened, so the new database is not held by two
       // objects at once.
-      sqlCeEngine.Dispose();
+      using (SqlCeEngine sqlCeEngine = new SqlCeEngine(this.connectionString))
+      {
+        try
+        {
+          sqlCeEngine.CreateDatabase();
+        }
+        catch
+        {
+          // No database was made, so Dispose has none to compact.
+          this.connectionString = null;
+          throw;
+        }
+      }
       using (SqlCeConnection sqlCeConnection = new SqlCeConnection(this.connectionString))
       {
         sqlCeConnection.Open();
-        SqlCeCommand drop = sqlCeConnection.CreateCommand();
+        using SqlCeCommand drop = sqlCeConnection.CreateCommand();
         drop.CommandText = "CREATE TABLE Protocol (Prot nvarchar(255) PRIMARY KEY, Protokoll ntext)";
         int num = drop.ExecuteNonQuery();
       }
@@ -93,7 +103,7 @@ namespace MelbeBex.Common.Protocol
       // A connection that is already open is left as it is and is not closed here.
       if (connection.State != System.Data.ConnectionState.Open)
         connection.Open();
-      System.Data.Common.DbCommand command = connection.CreateCommand();
+      using System.Data.Common.DbCommand command = connection.CreateCommand();
       foreach (string str in stringList1)
       {
         try
@@ -152,8 +162,10 @@ namespace MelbeBex.Common.Protocol
         this.cmd.Dispose();
       if (this.connection != null)
         this.connection.Dispose();
-      // Compacting needs the connection to be closed first, so this runs after both disposals. The
-      // file must exist, which means CreateDatabase has to have run.
+      // Compacting needs the connection to be closed first, so this runs after both disposals, and
+      // only when CreateDatabase has made the file.
+      if (this.connectionString == null)
+        return;
       using (SqlCeEngine sqlCeEngine = new SqlCeEngine(this.connectionString))
         sqlCeEngine.Compact(null);
     }
