@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Ionic.Zip;
 using MelbeBex.Common.External.Security;
 using MelbeBex.Common.Protocol;
@@ -104,6 +105,14 @@ namespace MelbeBex.Common.Tests
             Provider.UnloadACPZip(ProtocolTypes.OBD);
             Assert.False(Provider.IsACPZipLoaded(ProtocolTypes.OBD));
             Assert.Null(Provider.GetZipUsedForType(ProtocolTypes.OBD));
+
+            string inBaseDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(first));
+            File.Move(first, inBaseDirectory);
+            Provider.LoadACPZip(ProtocolTypes.OBD, first);
+            Assert.True(Provider.IsACPZipLoaded(ProtocolTypes.OBD));
+            Assert.Equal("first", Provider.GetProtocolDataFromZip(ProtocolTypes.OBD, "V1"));
+            Provider.UnloadACPZip(ProtocolTypes.OBD);
+            File.Delete(inBaseDirectory);
         }
 
         [Fact]
@@ -118,6 +127,23 @@ namespace MelbeBex.Common.Tests
             Assert.Equal("", Provider.GetProtocolDataFromZip(ProtocolTypes.OBD, "V3"));
             Assert.Equal("WR line", Provider.GetParallelProtocolData("V2"));
             Assert.Equal("A p1 line\n", Provider.GetBlinkProtocolData("V1"));
+        }
+
+        [Fact]
+        public async Task GetProtocolDataFromZip_WaitsForItsZipWithoutBlockingOtherTypes()
+        {
+            string path = BuildZip("V1.acp", "data");
+            Provider.LoadACPZip(ProtocolTypes.OBD, path);
+            Task<string> waiting = Task.Factory.StartNew(() => Provider.GetParallelProtocolData("V1"), TaskCreationOptions.LongRunning);
+            await Task.Delay(300);
+            Task<string> other = Task.Factory.StartNew(() => Provider.GetOBDProtocolData("V1"), TaskCreationOptions.LongRunning);
+            Task first = await Task.WhenAny(other, Task.Delay(5000));
+            bool waited = !waiting.IsCompleted;
+            Provider.LoadACPZip(ProtocolTypes.Parallel, path);
+            Assert.Equal("data", await waiting);
+            Assert.Same(other, first);
+            Assert.True(waited);
+            Assert.Equal("data", await other);
         }
 
         [Fact]
@@ -225,7 +251,7 @@ namespace MelbeBex.Common.Tests
             Assert.Equal(new[] { "9001s", "9002S", "9001s" }, Provider.FindDTCsUsedInACP(data));
             Assert.Equal("GUIDE1", Provider.GetGuideUsedByProtocol(data));
             Assert.Equal("", Provider.GetGuideUsedByProtocol(AdjustLine));
-            Assert.Equal(new[] { "SEQ_A", "seq_b" }, Provider.GetSecurityAlgorithmFromProtocolData(data.Substring(data.IndexOf("S GUIDE1"))));
+            Assert.Equal(new[] { "SEQ_A", "seq_b" }, Provider.GetSecurityAlgorithmFromProtocolData(data));
         }
     }
 }

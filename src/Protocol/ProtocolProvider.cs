@@ -15,7 +15,7 @@ namespace MelbeBex.Common.Protocol
     public class ProtocolProvider : IDisposable
     {
         #region Variables
-        private static ProtocolProvider instance = null;
+        private static ProtocolProvider instance = new ProtocolProvider();
 
         private ZipFile acpOBDZip;
         private ZipFile acpDieselMaxZip;
@@ -27,8 +27,8 @@ namespace MelbeBex.Common.Protocol
 
         #region Properties
         /// <summary>
-        /// Lazy creation without a lock, so two threads racing on first access can each build an
-        /// instance and one of them is lost.
+        /// The one instance, made when the class is first used, so threads racing on first access
+        /// all get it.
         /// </summary>
         public static ProtocolProvider Instance
         {
@@ -45,7 +45,7 @@ namespace MelbeBex.Common.Protocol
 
         #region Methods
         /// <summary>
-        /// Same lazy creation as Instance; both paths share the one static field.
+        /// Same instance as Instance; both paths share the one static field.
         /// </summary>
         public static ProtocolProvider GetInstance()
         {
@@ -144,13 +144,12 @@ namespace MelbeBex.Common.Protocol
         {
             lock (dbLock)
             {
-                // Blocks while holding dbLock until the zip is loaded, polling every 100 ms. If
-                // nothing ever loads this type, the call never returns, and every other reader
-                // waits on the lock.
+                // Waits until the zip is loaded, polling every 100 ms. Monitor.Wait lets go of
+                // dbLock meanwhile, so readers of other types go on.
                 while (IsACPZipLoaded(type) == false)
                 {
                     CSDebug.WriteTrace("Forced to wait for Zip to be loaded, " + type);
-                    System.Threading.Thread.Sleep(100);
+                    System.Threading.Monitor.Wait(dbLock, 100);
                 }
                 var zip = GetZipUsedForType(type);
                 // The check is case-sensitive, while the entry lookup below ignores case.
@@ -366,8 +365,9 @@ namespace MelbeBex.Common.Protocol
 		}
 
 		/// <summary>
-		/// A missing file leaves any zip already loaded for this type untouched. Otherwise the
-		/// previous zip is disposed before it is replaced.
+		/// A file missing here and in the application's folder leaves any zip already loaded for
+		/// this type untouched. Otherwise the previous zip is disposed before it is replaced, and
+		/// the type counts as not loaded until the new one is read.
 		/// </summary>
 		public void LoadACPZip(ProtocolTypes type, string zipfile)
         {
@@ -375,8 +375,8 @@ namespace MelbeBex.Common.Protocol
             {
                 CSDebug.WriteTrace("Failed to load " + type + " (" + zipfile + ") File does not exists");
                 CSDebug.WriteTrace("Will try with default path");
-                // This checks the same path again, so a file missing at the first check is almost
-                // always still missing and the method returns.
+                // The default path is the same file name in the application's folder.
+                zipfile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(zipfile));
                 if(!File.Exists(zipfile))
                 {
                     return;
@@ -389,6 +389,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpOBDZip != null)
 					{
 						acpOBDZip.Dispose();
+						acpOBDZip = null;
 					}
                     acpOBDZip = ZipFile.Read(zipfile);
                     break;
@@ -396,6 +397,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpDieselMaxZip != null)
 					{
 						acpDieselMaxZip.Dispose();
+						acpDieselMaxZip = null;
 					}
 					acpDieselMaxZip = ZipFile.Read(zipfile); 
 					break; 
@@ -403,6 +405,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpParallelZip != null)
 					{
 						acpParallelZip.Dispose();
+						acpParallelZip = null;
 					}
 					acpParallelZip = ZipFile.Read(zipfile); 
 					break; 
@@ -410,6 +413,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpBlinkZip != null)
 					{
 						acpBlinkZip.Dispose();
+						acpBlinkZip = null;
 					}
 					acpBlinkZip = ZipFile.Read(zipfile); 
 					break; 
@@ -417,6 +421,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpDTCZip != null)
 					{
 						acpDTCZip.Dispose();
+						acpDTCZip = null;
 					}
 					acpDTCZip = ZipFile.Read(zipfile); 
 					break; 
@@ -424,6 +429,7 @@ namespace MelbeBex.Common.Protocol
 					if(acpGWMZip != null)
 					{
 						acpGWMZip.Dispose();
+						acpGWMZip = null;
 					}
                     acpGWMZip = ZipFile.Read(zipfile); 
 					break; 
@@ -660,7 +666,7 @@ namespace MelbeBex.Common.Protocol
 
         /// <summary>
         /// Returns the distinct field-1 values of S lines that contain "SEQ" in any case. An S line
-        /// without a space throws IndexOutOfRangeException.
+        /// without a field 1 names none.
         /// </summary>
         public List<string> GetSecurityAlgorithmFromProtocolData(String protocolData)
         {
@@ -671,7 +677,7 @@ namespace MelbeBex.Common.Protocol
                 return new List<String>();
             }
             var q1 = from a in algorithms
-                     where (a.Split(' ')[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
+                     where a.Split(' ').Length > 1 && (a.Split(' ')[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
                      select a.Split(' ')[1];
             return q1.Distinct().ToList();
         }
