@@ -100,7 +100,7 @@ namespace MelbeBex.Common.Protocol
         /// </summary>
         public override int GetHashCode()
         {
-            return String.IsNullOrEmpty(Text) ? TextID.GetHashCode() : Text.GetHashCode();
+            return GetHashCode(this);
         }
 
         public bool Equals(OBDFunction other)

@@ -15,7 +15,7 @@ namespace MelbeBex.Common.Protocol
     public class ProtocolProvider : IDisposable
     {
         #region Variables
-        private static ProtocolProvider instance = new ProtocolProvider();
+        private static readonly ProtocolProvider instance = new ProtocolProvider();
 
         private ZipFile acpOBDZip;
         private ZipFile acpDieselMaxZip;
@@ -33,10 +33,6 @@ namespace MelbeBex.Common.Protocol
         public static ProtocolProvider Instance
         {
             get {
-                if(instance == null)
-                {
-                    instance = new ProtocolProvider();
-                }
                 return instance;
             }
         }
@@ -49,10 +45,6 @@ namespace MelbeBex.Common.Protocol
         /// </summary>
         public static ProtocolProvider GetInstance()
         {
-            if (instance == null)
-            {
-                instance = new ProtocolProvider();
-            }
             return instance;
         }
         #endregion Methods
@@ -677,8 +669,9 @@ namespace MelbeBex.Common.Protocol
                 return new List<String>();
             }
             var q1 = from a in algorithms
-                     where a.Split(' ').Length > 1 && (a.Split(' ')[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
-                     select a.Split(' ')[1];
+                     let fields = a.Split(' ')
+                     where fields.Length > 1 && (fields[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
+                     select fields[1];
             return q1.Distinct().ToList();
         }
         #endregion Methods
