@@ -48,9 +48,9 @@ namespace MelbeBex.Common.Protocol
       using (SqlCeConnection sqlCeConnection = new SqlCeConnection(this.connectionString))
       {
         sqlCeConnection.Open();
-        using SqlCeCommand drop = sqlCeConnection.CreateCommand();
-        drop.CommandText = "CREATE TABLE Protocol (Prot nvarchar(255) PRIMARY KEY, Protokoll ntext)";
-        int num = drop.ExecuteNonQuery();
+        using SqlCeCommand create = sqlCeConnection.CreateCommand();
+        create.CommandText = "CREATE TABLE Protocol (Prot nvarchar(255) PRIMARY KEY, Protokoll ntext)";
+        create.ExecuteNonQuery();
       }
     }
 
@@ -95,30 +95,29 @@ namespace MelbeBex.Common.Protocol
     /// </summary>
     public List<string> CreateMySqlOBDProtocolDatabase(string sourcePath, System.Data.Common.DbConnection connection)
     {
-      List<string> stringList = new List<string>();
+      List<string> errors = new List<string>();
       System.IO.FileInfo[] files = new System.IO.DirectoryInfo(sourcePath).GetFiles("*.acp");
-      List<string> stringList1 = new List<string>();
-      stringList1.Add("DROP TABLE IF EXISTS obdprotocol");
-      stringList1.Add("CREATE TABLE obdprotocol (Name VARCHAR(255) PRIMARY KEY, Data LONGTEXT)");
+      List<string> statements = new List<string>();
+      statements.Add("DROP TABLE IF EXISTS obdprotocol");
+      statements.Add("CREATE TABLE obdprotocol (Name VARCHAR(255) PRIMARY KEY, Data LONGTEXT)");
       // A connection that is already open is left as it is and is not closed here.
       if (connection.State != System.Data.ConnectionState.Open)
         connection.Open();
       using System.Data.Common.DbCommand command = connection.CreateCommand();
-      foreach (string str in stringList1)
+      foreach (string statement in statements)
       {
         try
         {
-          command.CommandText = str;
-          int num = command.ExecuteNonQuery();
+          command.CommandText = statement;
+          command.ExecuteNonQuery();
         }
         catch (Exception ex)
         {
-          stringList.Add(ex.Message);
+          errors.Add(ex.Message);
         }
       }
-      for (int index = 0; index < files.Length; ++index)
+      foreach (System.IO.FileInfo fileInfo in files)
       {
-        System.IO.FileInfo fileInfo = files[index];
         List<string> lines = new List<string>(System.IO.File.ReadAllLines(fileInfo.FullName, Encoding.Default));
         // Files whose names start with "9" are skipped unless some line starts with "R 9".
         if (fileInfo.Name.StartsWith("9") && !lines.Exists(s => s.StartsWith("R 9")))
@@ -131,21 +130,20 @@ namespace MelbeBex.Common.Protocol
         lines.RemoveAll(s => s.Length == 0 || s.StartsWith("D", StringComparison.OrdinalIgnoreCase) || (s.StartsWith("A", StringComparison.OrdinalIgnoreCase) || s.StartsWith("WR", StringComparison.OrdinalIgnoreCase)) || (s.StartsWith("T", StringComparison.OrdinalIgnoreCase) || s.StartsWith("C", StringComparison.OrdinalIgnoreCase) || (s.StartsWith("E ", StringComparison.OrdinalIgnoreCase) || s.StartsWith("CS", StringComparison.OrdinalIgnoreCase))));
         StringBuilder sb = new StringBuilder();
         lines.ForEach(s => sb.AppendLine(s));
-        string str1 = "INSERT INTO obdprotocol VALUES ( @name, @data)";
         try
         {
-          command.CommandText = str1;
+          command.CommandText = "INSERT INTO obdprotocol VALUES ( @name, @data)";
           command.Parameters.Clear();
           AddParameter(command, "@name", System.IO.Path.GetFileNameWithoutExtension(fileInfo.FullName));
           AddParameter(command, "@data", sb.ToString());
-          int num = command.ExecuteNonQuery();
+          command.ExecuteNonQuery();
         }
         catch (Exception ex)
         {
-          stringList.Add(ex.Message);
+          errors.Add(ex.Message);
         }
       }
-      return stringList;
+      return errors;
     }
 
     private static void AddParameter(System.Data.Common.DbCommand command, string name, object value)
