@@ -74,7 +74,7 @@ namespace MelbeBex.Common.Protocol
         [DefaultValue(false)]
         public bool IsFromISI { get; set; }
 
-        #region ICompareSolver - implementation
+        #region IComparable implementation
         /// <summary>
         /// Compares by TextID only when both Text values are empty; a null Text sorts before any
         /// text. The argument must be an OBDFunction.
@@ -89,7 +89,7 @@ namespace MelbeBex.Common.Protocol
             return String.Compare(Text, param.Text);
         }
 
-        #region Equatable<T> inplementation
+        #region IEquatable<T> implementation
         public override bool Equals(object obj)
         {
             return Equals(obj as OBDFunction);

@@ -83,7 +83,6 @@ namespace MelbeBex.Common.Protocol
         /// </summary>
         private bool TryGetOBDProtocolDataForLicense(string protocolName, ProtocolTypes protocolType, out string protData)
         {
-            protData = "";
             protData = GetProtocolDataFromZip(protocolType, protocolName);
             if (protData.Length != 0)
             {
@@ -668,11 +667,11 @@ namespace MelbeBex.Common.Protocol
             {
                 return new List<String>();
             }
-            var q1 = from a in algorithms
-                     let fields = a.Split(' ')
-                     where fields.Length > 1 && (fields[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
-                     select fields[1];
-            return q1.Distinct().ToList();
+            var names = from a in algorithms
+                        let fields = a.Split(' ')
+                        where fields.Length > 1 && (fields[1].IndexOf("SEQ", StringComparison.OrdinalIgnoreCase) > -1)
+                        select fields[1];
+            return names.Distinct().ToList();
         }
         #endregion Methods
 
